@@ -590,7 +590,7 @@ namespace MivaRel
             {
                 try
                 {
-                    var request = (HttpWebRequest)WebRequest.Create("https://installer-cloud.example/RENVORIO_CLOUD_INSTALLER_MANIFEST.json?t=" + DateTime.UtcNow.Ticks);
+                    var request = (HttpWebRequest)WebRequest.Create(InstallerApp.CLOUD_MANIFEST_URL + "?t=" + DateTime.UtcNow.Ticks);
                     request.Timeout = 9000;
                     request.UserAgent = "MivaRel/2026.4";
                     using (var resp = request.GetResponse())
