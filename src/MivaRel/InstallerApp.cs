@@ -49,7 +49,7 @@ namespace MivaRel
             {
                 // Güvenli TLS
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                try { ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol | (SecurityProtocolType)12288; } catch { }
+                try { ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol | SecurityProtocolType.Tls13; } catch { }
                 ServicePointManager.DefaultConnectionLimit = 16;
 
                 // Görsel self-test argümanları
