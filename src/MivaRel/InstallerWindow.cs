@@ -70,7 +70,7 @@ namespace MivaRel
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             WindowStyle = WindowStyle.None;
             AllowsTransparency = true;
-            Background = System.Windows.Media.Brushes.Transparent;
+            Background = Brushes.Transparent;
             UseLayoutRounding = true;
             SnapsToDevicePixels = true;
             TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
@@ -423,7 +423,7 @@ namespace MivaRel
                 HorizontalContentAlignment = HorizontalAlignment.Left,
                 Padding = new Thickness(12, 9, 12, 9),
                 Margin = new Thickness(0, 0, 0, 4),
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 BorderThickness = new Thickness(1),
                 FontSize = 12.5,
                 FontWeight = FontWeights.SemiBold
@@ -438,9 +438,9 @@ namespace MivaRel
             foreach (var kv in _catButtons)
             {
                 bool isActive = kv.Key == _activeCategory;
-                kv.Value.Background = isActive ? MivaRel.InstallerApp.BrushFromHex("#1D2230") : System.Windows.Media.Brushes.Transparent;
-                kv.Value.Foreground = isActive ? System.Windows.Media.Brushes.White : MivaRel.InstallerApp.BrushFromHex("#9CA3AF");
-                kv.Value.BorderBrush = isActive ? MivaRel.InstallerApp.BrushFromHex("#EB5328") : System.Windows.Media.Brushes.Transparent;
+                kv.Value.Background = isActive ? InstallerApp.BrushFromHex("#1D2230") : Brushes.Transparent;
+                kv.Value.Foreground = isActive ? Brushes.White : InstallerApp.BrushFromHex("#9CA3AF");
+                kv.Value.BorderBrush = isActive ? InstallerApp.BrushFromHex("#EB5328") : Brushes.Transparent;
             }
         }
 
@@ -582,7 +582,7 @@ namespace MivaRel
         {
             if (_isInstalling) return;
             _cloudBadgeText.Text = "Bulut Kataloğu Senkronize Ediliyor...";
-            _cloudBadgeDot.Fill = MivaRel.InstallerApp.BrushFromHex("#FBBF24");
+            _cloudBadgeDot.Fill = InstallerApp.BrushFromHex("#FBBF24");
 
             string? manifestJson = null;
             bool fromLiveCloud = false;
@@ -634,7 +634,7 @@ namespace MivaRel
                 });
                 RefreshInstalledBadges();
                 _cloudBadgeText.Text = fromLiveCloud ? "Bulut Aktif (" + _allPrograms.Count + " Program)" : "Katalog Hazır (" + _allPrograms.Count + " Program)";
-                _cloudBadgeDot.Fill = MivaRel.InstallerApp.BrushFromHex("#34D399");
+                _cloudBadgeDot.Fill = InstallerApp.BrushFromHex("#34D399");
                 if (_catButtons.ContainsKey("all")) _catButtons["all"].Content = "Tüm Programlar (" + _allPrograms.Count + ")";
                 ApplyFilter();
                 UpdateSelectionSummary();
@@ -643,7 +643,7 @@ namespace MivaRel
             else
             {
                 _cloudBadgeText.Text = "Bulut Bağlantısı Bekleniyor";
-                _cloudBadgeDot.Fill = MivaRel.InstallerApp.BrushFromHex("#F87171");
+                _cloudBadgeDot.Fill = InstallerApp.BrushFromHex("#F87171");
             }
         }
 
@@ -711,10 +711,10 @@ namespace MivaRel
 
         private void RefreshInstalledBadges()
         {
-            var map = MivaRel.DesktopLauncherBuilder.LoadInstalledMap();
+            var map = DesktopLauncherBuilder.LoadInstalledMap();
             foreach (ProgramItem p in _allPrograms)
             {
-                if (MivaRel.DesktopLauncherBuilder.IsStudioInstalledOnDesktop(p.Id, map))
+                if (DesktopLauncherBuilder.IsStudioInstalledOnDesktop(p.Id, map))
                 {
                     p.StatusKind = "installed"; p.StatusText = "Masaüstünde Kurulu ✓";
                 }
@@ -724,7 +724,7 @@ namespace MivaRel
 
         private async Task LoadProgramIconsAsync()
         {
-            string iconCacheDir = IOPath.Combine(MivaRel.DesktopLauncherBuilder.BaseRootDir, "IconCache");
+            string iconCacheDir = IOPath.Combine(DesktopLauncherBuilder.BaseRootDir, "IconCache");
             Directory.CreateDirectory(iconCacheDir);
             foreach (ProgramItem p in _allPrograms)
             {
@@ -818,7 +818,7 @@ namespace MivaRel
             }
             else
             {
-                _selectionSummaryTitle.Text = "Seçilen: " + c + " Program  •  Toplam İndirme Boyutu: " + MivaRel.InstallerApp.FormatBytes(totalB);
+                _selectionSummaryTitle.Text = "Seçilen: " + c + " Program  •  Toplam İndirme Boyutu: " + InstallerApp.FormatBytes(totalB);
                 _selectionSummarySub.Text = "Sırayla buluttan indirilecek ve kısayol ibaresi olmadan özel logolarıyla Masaüstüne kurulacaktır.";
                 _installActionBtn.IsEnabled = true;
                 _installActionBtn.Opacity = 1.0;
@@ -853,7 +853,7 @@ namespace MivaRel
             await EnsureSharedRuntimeDownloadedAsync();
             await Task.Run(delegate ()
             {
-                MivaRel.DesktopLauncherBuilder.EnsureCloudNameSyncAgentCompiled();
+                DesktopLauncherBuilder.EnsureCloudNameSyncAgentCompiled();
             });
 
             int finalInstalledCount = 0;
@@ -871,7 +871,7 @@ namespace MivaRel
 
                 try
                 {
-                    string studioDir = IOPath.Combine(MivaRel.DesktopLauncherBuilder.BaseRootDir, "Studios", "Studio_" + current.Id);
+                    string studioDir = IOPath.Combine(DesktopLauncherBuilder.BaseRootDir, "Studios", "Studio_" + current.Id);
                     Directory.CreateDirectory(studioDir);
                     string hubIndexFile = IOPath.Combine(studioDir, "index.html");
                     string icoPath = IOPath.Combine(studioDir, "app.ico");
@@ -931,8 +931,8 @@ namespace MivaRel
                             {
                                 current.StatusText = "İndiriliyor %" + pctInt;
                                 SetBars(itemFrac, overallFrac);
-                                _telemetryBytesText.Text = "İndirilen: " + MivaRel.InstallerApp.FormatBytes(readSoFar) + " / " + MivaRel.InstallerApp.FormatBytes(totalLen);
-                                _telemetrySpeedText.Text = "Hız: " + MivaRel.InstallerApp.FormatBytes((long)Math.Max(smoothedSpeedBps, 65536.0)) + "/sn";
+                                _telemetryBytesText.Text = "İndirilen: " + InstallerApp.FormatBytes(readSoFar) + " / " + InstallerApp.FormatBytes(totalLen);
+                                _telemetrySpeedText.Text = "Hız: " + InstallerApp.FormatBytes((long)Math.Max(smoothedSpeedBps, 65536.0)) + "/sn";
                                 _telemetryEtaText.Text = FormatEtaDisplay(totalRemainingBytes, smoothedSpeedBps);
                             }));
                         }
@@ -945,8 +945,8 @@ namespace MivaRel
                     current.StatusText = "Kuruluyor %94";
                     SetBars(0.94, Math.Min(0.99, ((double)(completedQueueBytes + fileTotal) / Math.Max(1, grandTotalBytes))));
 
-                    MivaRel.DesktopLauncherBuilder.WriteStudioMetaJson(metaPath, current.Id, current.Name, current.PackageUrl);
-                    string exeHubPath = await Task.Run(delegate () { return MivaRel.DesktopLauncherBuilder.BuildNativeDesktopAppExe(current, studioDir, icoPath); });
+                    DesktopLauncherBuilder.WriteStudioMetaJson(metaPath, current.Id, current.Name, current.PackageUrl);
+                    string exeHubPath = await Task.Run(delegate () { return DesktopLauncherBuilder.BuildNativeDesktopAppExe(current, studioDir, icoPath); });
 
                     completedQueueBytes += fileTotal;
                     finalInstalledCount++;
@@ -999,7 +999,7 @@ namespace MivaRel
 
         private async Task EnsureSharedRuntimeDownloadedAsync()
         {
-            string sharedRootDir = IOPath.Combine(MivaRel.DesktopLauncherBuilder.BaseRootDir, "Common");
+            string sharedRootDir = IOPath.Combine(DesktopLauncherBuilder.BaseRootDir, "Common");
             foreach (SharedRuntimeItem s in _sharedRuntime)
             {
                 if (_cancelRequested || string.IsNullOrEmpty(s.Url) || string.IsNullOrEmpty(s.RelPath)) continue;
@@ -1075,12 +1075,12 @@ namespace MivaRel
 
         private void SyncInstalledDesktopNamesWithCloud()
         {
-            MivaRel.DesktopLauncherBuilder.SyncInstalledDesktopNamesWithCloud(_allPrograms);
+            DesktopLauncherBuilder.SyncInstalledDesktopNamesWithCloud(_allPrograms);
         }
 
         private static void EnsureCloudNameSyncAgentCompiled()
         {
-            MivaRel.DesktopLauncherBuilder.EnsureCloudNameSyncAgentCompiled();
+            DesktopLauncherBuilder.EnsureCloudNameSyncAgentCompiled();
         }
     }
 }

@@ -40,7 +40,7 @@ namespace MivaRel
             get { return InstallerApp.FormatBytes(SizeBytes); }
         }
 
-        public System.Windows.Media.Brush StatusBg
+        public Brush StatusBg
         {
             get
             {
@@ -52,7 +52,7 @@ namespace MivaRel
             }
         }
 
-        public System.Windows.Media.Brush StatusFg
+        public Brush StatusFg
         {
             get
             {
@@ -64,7 +64,7 @@ namespace MivaRel
             }
         }
 
-        public System.Windows.Media.Brush RowBorderBrush
+        public Brush RowBorderBrush
         {
             get
             {
