@@ -1,10 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-
 namespace MivaRel
 {
     public class SharedRuntimeItem
