@@ -946,7 +946,7 @@ namespace MivaRel
                     SetBars(0.94, Math.Min(0.99, ((double)(completedQueueBytes + fileTotal) / Math.Max(1, grandTotalBytes))));
 
                     DesktopLauncherBuilder.WriteStudioMetaJson(metaPath, current.Id, current.Name, current.PackageUrl);
-                    string exeHubPath = await Task.Run(delegate () { return DesktopLauncherBuilder.BuildNativeDesktopAppExe(current, studioDir, icoPath); });
+                    await Task.Run(delegate () { return DesktopLauncherBuilder.BuildNativeDesktopAppExe(current, studioDir, icoPath); });
 
                     completedQueueBytes += fileTotal;
                     finalInstalledCount++;
@@ -964,10 +964,9 @@ namespace MivaRel
             if (finalInstalledCount > 0 && !_cancelRequested)
             {
                 foreach (ProgramItem p in queue) { if (p.StatusKind == "done") { p.IsSelected = false; p.OnProp(nameof(p.RowBorderBrush)); } }
-                int finalIns = finalInstalledCount;
                 await Dispatcher.InvokeAsync(delegate ()
                 {
-                    _selectionSummaryTitle.Text = "✓ " + finalIns + " program özel logolarıyla Masaüstünüze başarıyla kuruldu!";
+                    _selectionSummaryTitle.Text = "✓ " + finalInstalledCount + " program özel logolarıyla Masaüstünüze başarıyla kuruldu!";
                     _selectionSummarySub.Text = "Masaüstünüzdeki simgelere çift tıklayarak programları doğrudan tam ekran çalıştırabilirsiniz.";
                     _installActionBtn.Content = "Kurulum Tamamlandı ✓";
                 }, DispatcherPriority.ApplicationIdle);
