@@ -761,12 +761,12 @@ namespace MivaRel
                     try
                     {
                         var wb = new BitmapImage();
-                        using (var srcLs = new MemoryStream(bytes))
+                        using (var iconStream = new MemoryStream(bytes))
                         {
                             wb.BeginInit();
                             wb.CacheOption = BitmapCacheOption.OnLoad;
                             wb.DecodePixelWidth = 96;
-                            wb.StreamSource = srcLs;
+                            wb.StreamSource = iconStream;
                             wb.EndInit();
                             wb.Freeze();
                         }
@@ -1043,7 +1043,7 @@ namespace MivaRel
                 req.UserAgent = "MivaRel/2026.4";
                 req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
-                long totalImported = 0;
+                long totalRead = 0;
                 using (var resp = req.GetResponse())
                 {
                     long expectedTotal = resp.ContentLength > 0 ? resp.ContentLength : fallbackTotal;
@@ -1055,9 +1055,9 @@ namespace MivaRel
                         {
                             if (_cancelRequested) break;
                             fs.Write(buf, 0, read);
-                            totalImported += read;
-                            if (totalImported > expectedTotal) expectedTotal = totalImported;
-                            if (onProgress != null) onProgress(totalImported, expectedTotal);
+                            totalRead += read;
+                            if (totalRead > expectedTotal) expectedTotal = totalRead;
+                            if (onProgress != null) onProgress(totalRead, expectedTotal);
                         }
                     }
                 }
@@ -1068,7 +1068,7 @@ namespace MivaRel
                     File.Move(tempPath, destPath);
                 }
                 else { try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { } }
-                return totalImported;
+                return totalRead;
             });
         }
 
